@@ -26,7 +26,7 @@ namespace OfCloud
             // Create the container if it doesn't already exist.
             container.CreateIfNotExist();
             BlobContainerPermissions permissions = container.GetPermissions();
-            permissions.PublicAccess = BlobContainerPublicAccessType.Container;
+            permissions.PublicAccess = BlobContainerPublicAccessType.Off;
             container.SetPermissions(permissions);
 
             return container;
@@ -293,8 +293,9 @@ namespace OfCloud
                 try
                 {
                     process.Start();
+                    var errRead = process.StandardError.ReadToEndAsync();
                     string outText = process.StandardOutput.ReadToEnd();
-                    string errText = process.StandardError.ReadToEnd();
+                    string errText = errRead.Result;
                     process.WaitForExit();
 
                     File.AppendAllText(errPath, errText);
