@@ -45,9 +45,9 @@ namespace OfCloudBurst
         if (!OfCloud.Storage.parseArg(argl, args[i], ref inputStorageAccount, ref inputStorageKey, ref jobPath)) {
           switch(argl) {
             case "-mpiexec":
- mpiPath = args[i]; break;
+              mpiPath = args[i]; break;
             default:
- reportError(String.Format("Unrecognised arg '{0}'", arg)); break;
+              reportError(String.Format("Unrecognised arg '{0}'", arg)); break;
           }
         }
       }
@@ -55,8 +55,8 @@ namespace OfCloudBurst
 
       Console.WriteLine("Job Start");
       // The working path is always ".", separate from jobPath, which is passed to run.
-      string jobpath = ".";
-      var job = new Job(new Storage(inputStorageAccount, inputStorageKey, "ofcases"), jobpath, mpiPath);
+      string rootPath = ".";
+      var job = new Job(new Storage(inputStorageAccount, inputStorageKey, "ofcases"), rootPath, mpiPath);
       job.run(jobPath);
       Console.WriteLine("Job Complete");
     }

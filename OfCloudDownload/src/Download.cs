@@ -18,8 +18,8 @@ namespace OfCloudDownload {
             var azurePath = "";
             var path = "";
             for(var i=0;args.Length > i;i++) {
-                var arg0 = args[i];
-                var arg = arg0.ToLower();
+                var originalArg = args[i];
+                var arg = originalArg.ToLower();
                 // Each option consumes its value too: args[++i] advances past it, so arguments
                 // must come as flag/value pairs. A trailing flag without a value throws
                 // IndexOutOfRange; the count check above only prevents it for an exact count.
@@ -29,7 +29,7 @@ namespace OfCloudDownload {
                         path = args[i];
                         break;
                     default:
-                        reportError(string.Format("Unrecognised arg '{0}'",arg0));
+                        reportError(string.Format("Unrecognised arg '{0}'",originalArg));
                         return;
                     }
                 }

@@ -39,7 +39,7 @@ namespace OfCloudUpload
             for (int i = 0; args.Length > i; i++)
             {
                 string argKey = args[i];
-                string key_lc = argKey.ToLower();
+                string argKeyLower = argKey.ToLower();
                 // Each pass consumes a flag and its value, so the loop index advances twice per
                 // pair.
                 i++;
@@ -53,9 +53,9 @@ namespace OfCloudUpload
                 
                 // Storage gets first chance at each pair; only flags it does not claim fall
                 // through to the local switch.
-                if (!Storage.parseArg(key_lc, args[i], ref account, ref key, ref blobName))
+                if (!Storage.parseArg(argKeyLower, args[i], ref account, ref key, ref blobName))
                 {
-                    switch (key_lc)
+                    switch (argKeyLower)
                     {
                         case "-dir":
                             dirPath = args[i];
@@ -73,7 +73,7 @@ namespace OfCloudUpload
                 }
             }
 
-            //  Validate Mandatory Paramters
+            //  Validate Mandatory Parameters
 
             if ((0 == account.Length) || (0 == key.Length) || (0 == blobName.Length) || (0 == dirPath.Length))
             {
