@@ -347,8 +347,7 @@ namespace OfCloud
 
             caseBlob.setState(StorageItem.RUNNING);
 
-            string meta = caseBlob.getMeta(StorageItem.PROCESSES);
-            long processCount = Int64.Parse(meta);
+            long processCount = Int64.Parse(caseBlob.getMeta(StorageItem.PROCESSES));
 
             bool parallel = (1 < processCount);
 
@@ -359,7 +358,6 @@ namespace OfCloud
                 runJob("decomposePar", caseDir);
 
                 // run case
-                string ofDir = getOfDir();
                 parallelArgs = @"-parallel " + m_mpiExec + @" 20000000 ""-env FOAM_SIGFPE 1 -n " +
                             processCount.ToString() + @""" ";
             }
@@ -404,7 +402,7 @@ namespace OfCloud
 
             try
             {
-                System.IO.Directory.CreateDirectory(jobRoot);
+                Directory.CreateDirectory(jobRoot);
                 processJob(caseBlob, caseJobId, jobRoot);
             }
             catch (Exception e)
